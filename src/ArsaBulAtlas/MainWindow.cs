@@ -141,7 +141,7 @@ namespace ArsaBulAtlas
                 Uri endpoint;
                 if (!Uri.TryCreate(url, UriKind.Absolute, out endpoint) || endpoint.Host != "127.0.0.1")
                     throw new Exception("Yerel bağlantı başlatılamadı. Başka bir ArsaBul penceresi açıksa onu kullanın veya kapatıp tekrar deneyin.");
-                button.Click += delegate { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); };
+                button.Click += delegate { OpenBrowser(url); };
                 if (Array.IndexOf(args, "--server-test") >= 0)
                 {
                     Directory.CreateDirectory(Path.Combine(Base, "TestSonuclari"));
@@ -150,13 +150,20 @@ namespace ArsaBulAtlas
                     // browser.
                     return;
                 }
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                OpenBrowser(url);
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "ArsaBul Atlas", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
             }
+        }
+
+        private static void OpenBrowser(string url)
+        {
+            // Mono's shell execute never falls through to xdg-open, so on Linux it is started itself.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start(new ProcessStartInfo("xdg-open", url) { UseShellExecute = false });
+            else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         private CancellationToken Token(string group)

@@ -9,6 +9,13 @@ namespace ArsaBul.Tests
 {
     public class BrowserModeTests : IClassFixture<Sources>
     {
+        /// <summary>Ends the program and waits until its server has ended too; times out when it outlives the program.</summary>
+        private static void Stop(Process program)
+        {
+            if (!program.HasExited) program.Kill();
+            Sources.Until(() => { try { new WebClient().DownloadString("http://127.0.0.1:49171/index.html"); return false; } catch (WebException) { return true; } });
+        }
+
         [Fact]
         public void ServerTestServesTheInterfaceAndAnswersUntilTheProgramEnds()
         {
@@ -27,12 +34,32 @@ namespace ArsaBul.Tests
                 var value = Parcel.Obj(Parcel.Obj(Parcel.Parse(reply))["value"]);
                 var feature = Parcel.Obj(Parcel.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)value["data"]))));
                 Assert.Equal("7", Parcel.Obj(feature["properties"])["parselNo"]);
-                program.Kill();
-                Sources.Until(() => { try { client.DownloadString(url); return false; } catch (WebException) { return true; } });
             }
             finally
             {
-                if (!program.HasExited) program.Kill();
+                Stop(program);
+            }
+        }
+
+        [Fact]
+        public void BrowserFlagOpensTheServersUrlThroughXdgOpen()
+        {
+            // A stand-in xdg-open on PATH records the URL that the window hands to the system browser.
+            string bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "arsabul-" + Guid.NewGuid())).FullName;
+            string opened = Path.Combine(bin, "opened.txt");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"").WaitForExit();
+            var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ArsaBulAtlas.exe"), "--browser") { UseShellExecute = false };
+            info.EnvironmentVariables["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
+            var program = Process.Start(info);
+            try
+            {
+                Sources.Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
+                Assert.Equal("http://127.0.0.1:49171/index.html", File.ReadAllText(opened).Trim());
+            }
+            finally
+            {
+                Stop(program);
             }
         }
     }

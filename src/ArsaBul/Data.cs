@@ -138,8 +138,7 @@ namespace ArsaBul
                 int status = Convert.ToInt32(result["status"]);
                 if (status == 200)
                 {
-                    string encoded = Convert.ToString(result["body"]);
-                    return Convert.FromBase64String(encoded);
+                    return Convert.FromBase64String(Convert.ToString(result["body"]));
                 }
                 string message;
                 if (status == 404)

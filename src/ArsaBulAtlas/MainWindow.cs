@@ -128,14 +128,13 @@ namespace ArsaBulAtlas
                 shell.Controls.Add(label);
                 var button = new Button { Dock = DockStyle.Bottom, Height = 44, Text = "ArsaBul ekranını aç", BackColor = Color.FromArgb(15, 179, 149), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
                 shell.Controls.Add(button);
-                var process = new Process();
-                process.StartInfo = new ProcessStartInfo(Path.Combine(Base, "Runtime", "python.exe"), "-I \"" + Path.Combine(Base, "Runtime", "server.py") + "\" 49171 --parent")
+                localServer = new Process();
+                localServer.StartInfo = new ProcessStartInfo(Path.Combine(Base, "Runtime", "python.exe"), "-I \"" + Path.Combine(Base, "Runtime", "server.py") + "\" 49171 --parent")
                 {
                     UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden,
                     RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
                     WorkingDirectory = Base
                 };
-                localServer = process;
                 localServer.Start();
                 string url = await localServer.StandardOutput.ReadLineAsync();
                 Uri endpoint;
